@@ -15,7 +15,7 @@ public interface IImageService
         Guid fileId, CancellationToken ct = default);
 
     /// <summary>Returns a file stream + metadata, or null if not accessible.</summary>
-    Task<(FileMetadata Meta, Stream Stream)?> OpenAsync(
+    Task<(FileMetadata Metadata, Stream Content)?> OpenAsync(
         Guid fileId, CancellationToken ct = default);
 
     Task<bool> DeleteAsync(Guid fileId, CancellationToken ct = default);

@@ -261,7 +261,7 @@ public sealed class AgentInvokeDispatcher : IRequestHandler
             return AgentRequestResult.Fail("Invalid message.relay payload", AgentRequestStatus.BadRequest);
 
         var result = await _communicator.ReceiveAsync(message, ct);
-        if (result.Status == ReceiveStatus.Success)
+        if (result.Status == ReceiveStatus.Stored)
             return AgentRequestResult.Ok(JsonSerializer.Serialize(new { messageId = result.MessageId }, ResponseJson));
 
         return result.Status switch

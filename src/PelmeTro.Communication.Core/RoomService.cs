@@ -83,7 +83,7 @@ public class RoomService : IRoomService
         foreach (var raw in request.ParticipantAgentUrls)
         {
             var proxy = await _proxies.GetByAgentAndTargetAsync(owner.Id, raw, ct);
-            if (proxy == null || proxy.Status != ProxyStatus.Active)
+            if (proxy == null || proxy.Status != ProxyStatus.Trusted)
             {
                 _logger.LogWarning("Room invite skipped (no confirmed relationship): {Url}", raw);
                 continue;
@@ -183,7 +183,7 @@ public class RoomService : IRoomService
         foreach (var raw in request.AgentUrls)
         {
             var proxy = await _proxies.GetByAgentAndTargetAsync(owner.Id, raw, ct);
-            if (proxy == null || proxy.Status != ProxyStatus.Active || room.Participants.Any(p => p.AgentUrl == raw)) continue;
+            if (proxy == null || proxy.Status != ProxyStatus.Trusted || room.Participants.Any(p => p.AgentUrl == raw)) continue;
 
             var name = proxy.CybercardCache?.PrincipalName;
             name = string.IsNullOrWhiteSpace(name) ? raw : name;
