@@ -20,7 +20,7 @@ namespace PelmeTro.Communication.Tests;
 /// </summary>
 internal sealed class TestNode
 {
-    public TestNode(string host, Dictionary<string, TestNode>? network = null)
+    public TestNode(string host, Dictionary<string, TestNode>? network = null, Action<IServiceCollection>? configure = null)
     {
         Host = host;
         Network = network ?? new Dictionary<string, TestNode>();
@@ -40,6 +40,7 @@ internal sealed class TestNode
         services.AddSingleton<IA2AMessageSender>(sender);
         services.AddSingleton<IRoomA2ASender>(sender);
         services.AddSingleton<IHandshakeResponseSender>(sender);
+        configure?.Invoke(services);
         Services = services.BuildServiceProvider();
     }
 

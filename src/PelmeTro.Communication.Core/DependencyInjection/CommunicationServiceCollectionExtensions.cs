@@ -11,6 +11,8 @@ public static class CommunicationServiceCollectionExtensions
     public static IServiceCollection AddCommunication(this IServiceCollection services)
     {
         services.AddScoped<ICommunicator, Communicator>();
+        services.AddSingleton(sp => new DeliveryRetryPolicy(sp.GetService<DeliveryRetryOptions>() ?? new DeliveryRetryOptions()));
+        services.AddScoped<DeliveryWorker>();
         return services;
     }
 
