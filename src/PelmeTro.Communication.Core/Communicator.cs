@@ -24,6 +24,7 @@ namespace PelmeTro.Communication.Core;
 /// message as not deliverable instead of pretending it was sent. QA / co-host
 /// deployments can explicitly opt back into success-by-default.
 /// </param>
+/// <param name="roomService">Room service the room calls are handed to; without it they answer empty / null.</param>
 public class Communicator : ICommunicator
 {
     private readonly IAgentRepository _agentRepository;
@@ -33,6 +34,7 @@ public class Communicator : ICommunicator
     private readonly IA2AMessageSender _a2a;
     private readonly ILogger<Communicator> _logger;
     private readonly bool _assumeRecipientsReachable;
+    private readonly IRoomService? _roomService;
 
     public Communicator(
         IAgentRepository agentRepository,
@@ -41,7 +43,8 @@ public class Communicator : ICommunicator
         ICryptoService cryptoService,
         IA2AMessageSender a2a,
         ILogger<Communicator> logger,
-        bool assumeRecipientsReachable = false)
+        bool assumeRecipientsReachable = false,
+        IRoomService? roomService = null)
     {
         _agentRepository = agentRepository;
         _proxyRepository = proxyRepository;
@@ -50,6 +53,7 @@ public class Communicator : ICommunicator
         _a2a = a2a;
         _logger = logger;
         _assumeRecipientsReachable = assumeRecipientsReachable;
+        _roomService = roomService;
     }
 
     /// <summary>
@@ -497,24 +501,21 @@ public class Communicator : ICommunicator
         return ToDto(message);
     }
 
-    // ─── Rooms (stub) ─────────────────────────────────────────────────────
+    // ─── Rooms ────────────────────────────────────────────────────────────
 
-    public Task<IReadOnlyList<RoomDto>> GetRoomsAsync(
+    public async Task<IReadOnlyList<RoomDto>> GetRoomsAsync(
         Guid agentId,
         CancellationToken ct = default)
     {
-        // Rooms repository is not implemented yet.
-        return Task.FromResult<IReadOnlyList<RoomDto>>(new List<RoomDto>());
+        return _roomService is null ? new List<RoomDto>() : await _roomService.GetRoomsAsync(agentId, ct);
     }
 
-    public Task<RoomDto?> CreateRoomAsync(
+    public async Task<RoomDto?> CreateRoomAsync(
         Guid agentId,
         CreateRoomRequestDto request,
         CancellationToken ct = default)
     {
-        _logger.LogInformation(
-            "Rooms are not implemented yet (stub). Requested by agent {AgentId}", agentId);
-        return Task.FromResult<RoomDto?>(null);
+        return _roomService is null ? null : await _roomService.CreateRoomAsync(agentId, request, ct);
     }
 
     // ─── Private Helpers ──────────────────────────────────────────────────
