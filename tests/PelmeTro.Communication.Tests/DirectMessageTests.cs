@@ -57,6 +57,18 @@ public class DirectMessageTests
     }
 
     [Fact]
+    public async Task SendWithAnUnreadablePrivateKeyGoesOutUnsigned()
+    {
+        var (a, b, alice, bob) = await PairAsync();
+        alice.PrivateKeyEncrypted = "not a key";
+
+        var sent = await SendAsync(a, alice, bob.AgentUrl);
+
+        Assert.Equal((DeliveryStatus.Delivered, (string?)null), (sent.DeliveryStatus, sent.Signature));
+        Assert.Single(await b.Get<ICommunicator>().GetUnreadAsync(bob.Id));
+    }
+
+    [Fact]
     public async Task SendQueuesWhenThePushFailsOrTheRecipientCannotBeResolved()
     {
         var (a, _, alice, bob) = await PairAsync();

@@ -7,20 +7,50 @@ using PelmeTro.Shared.Enums;
 
 namespace PelmeTro.Domain.Services;
 
-public enum ReceiveInviteStatus { Accepted, TargetNotFound, InvalidSignature, BlockedByRelationship, AlreadyExists, ProxyConflict }
+/// <summary>Outcome of a received handshake invite.</summary>
+public enum ReceiveInviteStatus
+{
+    Accepted,
+    TargetNotFound,
+    InvalidSignature,
+    BlockedByRelationship,
+    AlreadyExists,
+    ProxyConflict
+}
 
-public enum ReceiveResponseStatus { Success, ProxyNotFound, InvalidProxyId, InvalidSignature }
+/// <summary>Outcome of a received handshake answer.</summary>
+public enum ReceiveResponseStatus
+{
+    Success,
+    ProxyNotFound,
+    InvalidProxyId,
+    InvalidSignature
+}
 
-public enum RelationRequestStatus { Success, NotFound }
+/// <summary>Outcome of a received relation type request.</summary>
+public enum RelationRequestStatus
+{
+    Success,
+    NotFound
+}
 
-public enum RelationResponseStatus { Success, NotFound }
+/// <summary>Outcome of a received relation type answer.</summary>
+public enum RelationResponseStatus
+{
+    Success,
+    NotFound
+}
 
+/// <summary>Result of <see cref="HandshakeEngine.ReceiveInviteAsync"/>; ProxyId is the local proxy.</summary>
 public readonly record struct ReceiveInviteResult(ReceiveInviteStatus Status, Guid? ProxyId = null, string? Message = null);
 
+/// <summary>Result of <see cref="HandshakeEngine.ReceiveResponseAsync"/>.</summary>
 public readonly record struct ReceiveResponseResult(ReceiveResponseStatus Status, string? Message = null);
 
+/// <summary>Result of <see cref="HandshakeEngine.ReceiveRelationRequestAsync"/>.</summary>
 public readonly record struct RelationRequestResult(RelationRequestStatus Status, string? Message = null);
 
+/// <summary>Result of <see cref="HandshakeEngine.ReceiveRelationResponseAsync"/>.</summary>
 public readonly record struct RelationResponseResult(RelationResponseStatus Status, string? Message = null);
 
 /// <summary>
