@@ -235,30 +235,25 @@ public class Communicator : ICommunicator
                 $"Relationship with '{message.FromAgentUrl}' is {proxy.Status.ToString().ToLower()}");
         }
 
-        // Verify signature (RSA / non-test key)
-        if (!string.IsNullOrWhiteSpace(message.Signature) &&
-            !string.IsNullOrWhiteSpace(message.FromPublicKey) &&
-            message.FromPublicKey != "TEST_KEY")
+        // Verify signature against the contact's stored key: an unsigned message is refused too
+        var tempMsg = new MailboxMessage
         {
-            var tempMsg = new MailboxMessage
-            {
-                ConversationId = message.ConversationId,
-                PartnerAgentUrl = message.ToAgentUrl,
-                Direction = MessageDirection.Outgoing,
-                Content = message.Content,
-                SentAt = message.SentAt,
-                Type = message.Type,
-                Signature = message.Signature,
-            };
+            ConversationId = message.ConversationId,
+            PartnerAgentUrl = message.ToAgentUrl,
+            Direction = MessageDirection.Outgoing,
+            Content = message.Content,
+            SentAt = message.SentAt,
+            Type = message.Type,
+            Signature = message.Signature,
+        };
 
-            if (!_cryptoService.VerifyMessage(tempMsg, message.FromPublicKey))
-            {
-                _logger.LogWarning("Invalid message signature from {From}", message.FromAgentUrl);
-                return new ReceiveResult(ReceiveStatus.InvalidSignature);
-            }
-
-            _logger.LogInformation("Message signature verified from {From}", message.FromAgentUrl);
+        if (!_cryptoService.VerifyMessage(tempMsg, proxy.CybercardCache?.PublicKey ?? string.Empty))
+        {
+            _logger.LogWarning("Invalid message signature from {From}", message.FromAgentUrl);
+            return new ReceiveResult(ReceiveStatus.InvalidSignature);
         }
+
+        _logger.LogInformation("Message signature verified from {From}", message.FromAgentUrl);
 
         var incomingMessage = new MailboxMessage
         {

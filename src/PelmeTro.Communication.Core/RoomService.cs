@@ -313,7 +313,7 @@ public class RoomService : IRoomService
 
         await FanOutA2AAsync(
             room.Participants.Where(p => p.AgentUrl != owner.AgentUrl && p.IsConfirmed).Select(p => p.AgentUrl),
-            (url, token) => _a2a.SendDeleteAsync(url, new RoomDeleteA2ADto { RoomId = roomId }, token), ct);
+            (url, token) => _a2a.SendDeleteAsync(url, new RoomDeleteA2ADto { RoomId = roomId, FromAgentUrl = owner.AgentUrl }, token), ct);
 
         await _rooms.DeleteAsync(room, ct);
         return true;
@@ -372,6 +372,9 @@ public class RoomService : IRoomService
     {
         var agent = await _agents.GetByIdAsync(agentId, ct);
         if (agent == null) return new List<RoomMessageDto>();
+
+        // an agent that is not listed in the room gets none of its messages.
+        if (await _rooms.GetParticipantAsync(roomId, agent.AgentUrl, ct) == null) return new List<RoomMessageDto>();
 
         var messages = await _rooms.GetMessagesAsync(roomId, ct);
         await _rooms.MarkMessagesReadAsync(roomId, agent.AgentUrl, ct);
@@ -566,6 +569,10 @@ public class RoomService : IRoomService
         var room = await _rooms.GetByIdAsync(dto.RoomId, ct);
         if (room == null) return;
 
+        // only a confirmed participant posts to the room.
+        var sender = await _rooms.GetParticipantAsync(dto.RoomId, dto.FromAgentUrl, ct);
+        if (sender is not { IsConfirmed: true }) return;
+
         var message = new RoomMessage
         {
             Id = dto.MessageId,
@@ -601,14 +608,27 @@ public class RoomService : IRoomService
 
     public async Task HandleDeleteAsync(RoomDeleteA2ADto dto, CancellationToken ct = default)
     {
+        // only the room's owner deletes it.
         var room = await _rooms.GetByIdAsync(dto.RoomId, ct);
-        if (room != null) await _rooms.DeleteAsync(room, ct);
+        if (room != null && room.OwnerAgentUrl == dto.FromAgentUrl) await _rooms.DeleteAsync(room, ct);
     }
 
     public async Task HandleLeaveAsync(RoomLeaveA2ADto dto, CancellationToken ct = default)
     {
         var participant = await _rooms.GetParticipantAsync(dto.RoomId, dto.AgentUrl, ct);
-        if (participant != null) await _rooms.RemoveParticipantAsync(participant, ct);
+        if (participant == null) return;
+        await _rooms.RemoveParticipantAsync(participant, ct);
+
+        // the other members drop the row too, as on a removal.
+        var room = await _rooms.GetWithParticipantsAsync(dto.RoomId, ct);
+        await FanOutA2AAsync(
+            room!.Participants.Where(p => p.AgentUrl != room.OwnerAgentUrl).Select(p => p.AgentUrl),
+            (url, token) => _a2a.SendRemoveAsync(url, new RoomRemoveA2ADto
+            {
+                RoomId = dto.RoomId,
+                AgentUrl = dto.AgentUrl,
+                ToAgentUrl = url
+            }, token), ct);
     }
 
     public async Task RequestHistoryAsync(Guid agentId, Guid roomId, CancellationToken ct = default)
@@ -633,6 +653,10 @@ public class RoomService : IRoomService
     {
         var room = await _rooms.GetByIdAsync(dto.RoomId, ct);
         if (room == null) return;
+
+        // the history goes to confirmed participants only.
+        var requester = await _rooms.GetParticipantAsync(dto.RoomId, dto.FromAgentUrl, ct);
+        if (requester is not { IsConfirmed: true }) return;
 
         var recent = (await _rooms.GetMessagesAsync(dto.RoomId, ct))
             .OrderByDescending(m => m.SentAt)
@@ -663,7 +687,7 @@ public class RoomService : IRoomService
             await _rooms.AddMessageAsync(new RoomMessage
             {
                 Id = m.MessageId,
-                RoomId = m.RoomId,
+                RoomId = dto.RoomId,
                 FromAgentUrl = m.FromAgentUrl,
                 FromAgentName = m.FromAgentName,
                 Content = m.Content,

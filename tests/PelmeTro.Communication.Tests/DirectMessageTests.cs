@@ -57,15 +57,21 @@ public class DirectMessageTests
     }
 
     [Fact]
-    public async Task SendWithAnUnreadablePrivateKeyGoesOutUnsigned()
+    public async Task AnUnsignedMessageOrOneSignedWithAnotherKeyIsRefused()
     {
         var (a, b, alice, bob) = await PairAsync();
         alice.PrivateKeyEncrypted = "not a key";
+        var impostor = new TestNode(a.Host, a.Network);
+        var fakeAlice = await impostor.AddAgentAsync("alice");
+        await impostor.AddProxyAsync(fakeAlice, bob);
 
-        var sent = await SendAsync(a, alice, bob.AgentUrl);
+        var unsigned = await SendAsync(a, alice, bob.AgentUrl);
+        var forged = await SendAsync(impostor, fakeAlice, bob.AgentUrl);
 
-        Assert.Equal((DeliveryStatus.Delivered, (string?)null), (sent.DeliveryStatus, sent.Signature));
-        Assert.Single(await b.Get<ICommunicator>().GetUnreadAsync(bob.Id));
+        Assert.Equal((DeliveryStatus.Pending, (string?)null), (unsigned.DeliveryStatus, unsigned.Signature));
+        Assert.Equal(alice.AgentUrl, fakeAlice.AgentUrl);
+        Assert.Equal(DeliveryStatus.Pending, forged.DeliveryStatus);
+        Assert.Empty(await b.Get<ICommunicator>().GetUnreadAsync(bob.Id));
     }
 
     [Fact]
@@ -90,13 +96,15 @@ public class DirectMessageTests
     public async Task ReceiveStoresAndAddsAnUntrustedContactForAStranger()
     {
         var (_, b, _, bob) = await PairAsync();
-        var message = new AgentMessageDto { FromAgentUrl = "http://c.test/agents/carol/invoke", FromAgentName = "carol", ToAgentUrl = bob.AgentUrl, Content = "hey" };
+        var c = new TestNode("c.test", b.Network);
+        var carol = await c.AddAgentAsync("carol");
+        await c.AddProxyAsync(carol, bob);
 
-        var result = await b.HandleAsync(A2ARequestTypes.MessageRelay, JsonSerializer.Serialize(message, ContractJson.Options));
+        var sent = await SendAsync(c, carol, bob.AgentUrl, "hey");
 
         var stored = Assert.Single(await b.Get<ICommunicator>().GetMessagesAsync(bob.Id, 0, 10));
-        Assert.Contains(stored.Id.ToString(), result.Body);
-        var proxy = await b.Get<IProxyRepository>().GetByAgentAndTargetAsync(bob.Id, message.FromAgentUrl);
+        Assert.Equal((DeliveryStatus.Delivered, "hey"), (sent.DeliveryStatus, stored.Content));
+        var proxy = await b.Get<IProxyRepository>().GetByAgentAndTargetAsync(bob.Id, carol.AgentUrl);
         Assert.Equal(ProxyStatus.Untrusted, proxy!.Status);
         Assert.Equal("carol", proxy.CybercardCache!.PrincipalName);
     }

@@ -14,6 +14,17 @@ public class DispatcherTests
 
     private static string Stamp(DateTime t) => t.ToString("O", CultureInfo.InvariantCulture);
 
+    /// <summary>An invite from <paramref name="from"/> to <paramref name="to"/>, signed with the inviter's key.</summary>
+    private static string SignedInvite(TestNode node, Agent from, Agent to)
+    {
+        var now = DateTime.UtcNow;
+        return Json(new AgentInviteCallbackDto
+        {
+            FromAgentUrl = from.AgentUrl, FromAgentName = from.Name, FromPublicKey = from.PublicKey, ToAgentUrl = to.AgentUrl, Timestamp = now,
+            Signature = node.Get<ICryptoService>().Sign($"{from.AgentUrl}|{to.AgentUrl}|{Stamp(now)}", from.PrivateKeyEncrypted!),
+        });
+    }
+
     [Fact]
     public async Task PingGetInfoAndEchoAnswer()
     {
@@ -48,17 +59,10 @@ public class DispatcherTests
         var b = new TestNode("b.test");
         var bob = await b.AddAgentAsync("bob");
         var alice = await new TestNode("a.test").AddAgentAsync("alice");
-        var crypto = b.Get<ICryptoService>();
-        var now = DateTime.UtcNow;
-        var invite = new AgentInviteCallbackDto
-        {
-            FromAgentUrl = alice.AgentUrl, FromAgentName = "alice", FromPublicKey = alice.PublicKey,
-            ToAgentUrl = bob.AgentUrl, Timestamp = now,
-            Signature = crypto.Sign($"{alice.AgentUrl}|{bob.AgentUrl}|{Stamp(now)}", alice.PrivateKeyEncrypted!),
-        };
+        var invite = SignedInvite(b, alice, bob);
 
-        var first = await b.HandleAsync(A2ARequestTypes.HandshakeInvite, Json(invite));
-        var again = await b.HandleAsync(A2ARequestTypes.HandshakeInvite, Json(invite));
+        var first = await b.HandleAsync(A2ARequestTypes.HandshakeInvite, invite);
+        var again = await b.HandleAsync(A2ARequestTypes.HandshakeInvite, invite);
 
         Assert.Equal(AgentRequestStatus.Ok, first.Status);
         var proxy = await b.Get<IProxyRepository>().GetByAgentAndTargetAsync(bob.Id, alice.AgentUrl);
@@ -69,7 +73,7 @@ public class DispatcherTests
     }
 
     [Fact]
-    public async Task InviteIsRefusedForUnknownTargetOrForgedSignature()
+    public async Task InviteIsRefusedForUnknownTargetOrAMissingOrForgedSignature()
     {
         var b = new TestNode("b.test");
         var bob = await b.AddAgentAsync("bob");
@@ -81,10 +85,13 @@ public class DispatcherTests
         };
 
         var forged = await b.HandleAsync(A2ARequestTypes.HandshakeInvite, Json(invite));
+        invite.Signature = null;
+        var unsigned = await b.HandleAsync(A2ARequestTypes.HandshakeInvite, Json(invite));
         invite.ToAgentUrl = "http://b.test/agents/nobody/invoke";
         var unknown = await b.HandleAsync(A2ARequestTypes.HandshakeInvite, Json(invite));
 
         Assert.Equal(AgentRequestStatus.BadRequest, forged.Status);
+        Assert.Equal(AgentRequestStatus.BadRequest, unsigned.Status);
         Assert.Equal(AgentRequestStatus.NotFound, unknown.Status);
     }
 
@@ -102,7 +109,7 @@ public class DispatcherTests
         var bobTrusted = await b.AddProxyAsync(bob, alice);
         var bobBlocked = await b.AddProxyAsync(bob, carol, ProxyStatus.Blocked);
         var bobDeactivated = await b.AddProxyAsync(bob, dave, ProxyStatus.Deactivated);
-        string Invite(Agent from) => Json(new AgentInviteCallbackDto { FromAgentUrl = from.AgentUrl, ToAgentUrl = bob.AgentUrl });
+        string Invite(Agent from) => SignedInvite(b, from, bob);
 
         var existing = await b.HandleAsync(A2ARequestTypes.HandshakeInvite, Invite(alice));
         var blocked = await b.HandleAsync(A2ARequestTypes.HandshakeInvite, Invite(carol));
@@ -149,7 +156,7 @@ public class DispatcherTests
     }
 
     [Fact]
-    public async Task ResponseIsRefusedWithoutProxyIdPendingProxyOrValidSignature()
+    public async Task ResponseIsRefusedWithoutProxyIdPendingProxyOrAValidSignature()
     {
         var a = new TestNode("a.test");
         var alice = await a.AddAgentAsync("alice");
@@ -160,11 +167,13 @@ public class DispatcherTests
         response.ProxyId = Guid.NewGuid();
         var noProxy = await a.HandleAsync(A2ARequestTypes.HandshakeResponse, Json(response));
         var proxy = await a.AddProxyAsync(alice, bob, ProxyStatus.Pending);
+        var unsigned = await a.HandleAsync(A2ARequestTypes.HandshakeResponse, Json(response));
         response.Signature = a.Get<ICryptoService>().Sign("something else", bob.PrivateKeyEncrypted!);
         var forged = await a.HandleAsync(A2ARequestTypes.HandshakeResponse, Json(response));
 
         Assert.Equal(AgentRequestStatus.BadRequest, noId.Status);
         Assert.Equal(AgentRequestStatus.NotFound, noProxy.Status);
+        Assert.Equal(AgentRequestStatus.BadRequest, unsigned.Status);
         Assert.Equal(AgentRequestStatus.BadRequest, forged.Status);
         Assert.Equal(ProxyStatus.Pending, proxy.Status);
     }

@@ -104,11 +104,15 @@ public class RoomTests
         await bobs.SendMessageAsync(n.Bob.Id, new SendRoomMessageRequestDto { RoomId = room.Id, Content = "one" });
         await bobs.SendMessageAsync(n.Bob.Id, new SendRoomMessageRequestDto { RoomId = room.Id, Content = "two" });
         var unconfirmed = await n.C.Get<IRoomService>().SendMessageAsync(n.Carol.Id, new SendRoomMessageRequestDto { RoomId = room.Id, Content = "x" });
+        await n.C.Get<IRoomA2ASender>().SendMessageAsync(n.Alice.AgentUrl, new RoomMessageA2ADto { RoomId = room.Id, MessageId = Guid.NewGuid(), FromAgentUrl = n.Carol.AgentUrl, Content = "x" });
+        await n.C.Get<IRoomService>().RequestHistoryAsync(n.Carol.Id, room.Id);
         var alices = n.A.Get<IRoomService>();
+        var outsider = await alices.GetMessagesAsync((await n.A.AddAgentAsync("dave")).Id, room.Id);
         var before = await alices.GetRoomAsync(n.Alice.Id, room.Id);
         var read = await alices.GetMessagesAsync(n.Alice.Id, room.Id);
 
         Assert.Null(unconfirmed);
+        Assert.Empty(outsider);
         Assert.Empty(await n.C.Get<IRoomRepository>().GetMessagesAsync(room.Id));
         Assert.Equal((2, "two"), (before!.UnreadCount, before.LastMessagePreview));
         Assert.Equal(["one", "two"], read.Select(m => m.Content));
@@ -129,8 +133,13 @@ public class RoomTests
 
         await bobs.RequestHistoryAsync(n.Bob.Id, room.Id);
         await bobs.RequestHistoryAsync(n.Bob.Id, room.Id);
+        await n.A.Get<IRoomA2ASender>().SendHistoryResponseAsync(n.Bob.AgentUrl, new RoomHistoryResponseA2ADto
+        {
+            RoomId = room.Id,
+            Messages = [new RoomMessageA2ADto { RoomId = Guid.NewGuid(), MessageId = Guid.NewGuid(), Content = "late", SentAt = DateTime.UtcNow }],
+        });
 
-        Assert.Equal(["seen", "missed"], (await bobs.GetMessagesAsync(n.Bob.Id, room.Id)).Select(m => m.Content));
+        Assert.Equal(["seen", "missed", "late"], (await bobs.GetMessagesAsync(n.Bob.Id, room.Id)).Select(m => m.Content));
     }
 
     [Fact]
@@ -155,14 +164,16 @@ public class RoomTests
         var room = await JoinedRoomAsync(n, (n.B, n.Bob), (n.C, n.Carol));
         var alices = n.A.Get<IRoomService>();
 
+        var carolLeaves = await n.C.Get<IRoomService>().LeaveAsync(n.Carol.Id, room.Id);
+        var bobSees = await UrlsAsync(n.B, room.Id);
         await alices.RemoveParticipantAsync(n.Alice.Id, new RemoveParticipantRequestDto { RoomId = room.Id, AgentUrl = n.Bob.AgentUrl });
         var ownerLeaves = await alices.LeaveAsync(n.Alice.Id, room.Id);
-        var carolLeaves = await n.C.Get<IRoomService>().LeaveAsync(n.Carol.Id, room.Id);
 
         Assert.Null(await n.B.Get<IRoomRepository>().GetByIdAsync(room.Id));
         Assert.Null(await n.C.Get<IRoomRepository>().GetByIdAsync(room.Id));
         Assert.False(ownerLeaves);
         Assert.True(carolLeaves);
+        Assert.Equal([n.Alice.AgentUrl, n.Bob.AgentUrl], bobSees);
         Assert.Equal([n.Alice.AgentUrl], await UrlsAsync(n.A, room.Id));
     }
 
@@ -173,9 +184,13 @@ public class RoomTests
         var room = await JoinedRoomAsync(n, (n.B, n.Bob), (n.C, n.Carol));
 
         var byMember = await n.B.Get<IRoomService>().DeleteRoomAsync(n.Bob.Id, room.Id);
+        foreach (var url in new[] { n.Alice.AgentUrl, n.Carol.AgentUrl })
+            await n.B.Get<IRoomA2ASender>().SendDeleteAsync(url, new RoomDeleteA2ADto { RoomId = room.Id, FromAgentUrl = n.Bob.AgentUrl });
+        var kept = new[] { await n.A.Get<IRoomRepository>().GetByIdAsync(room.Id), await n.C.Get<IRoomRepository>().GetByIdAsync(room.Id) };
         var byOwner = await n.A.Get<IRoomService>().DeleteRoomAsync(n.Alice.Id, room.Id);
 
         Assert.False(byMember);
+        Assert.All(kept, Assert.NotNull);
         Assert.True(byOwner);
         foreach (var node in new[] { n.A, n.B, n.C })
             Assert.Null(await node.Get<IRoomRepository>().GetByIdAsync(room.Id));

@@ -171,6 +171,7 @@ public sealed class AgentInvokeDispatcher : IRequestHandler
                 };
                 try
                 {
+                    await _handshake.SignResponseAsync(confirmation, ct);
                     await _responseSender.SendResponseAsync(callback.FromAgentUrl, confirmation, ct);
                     _logger.LogInformation(
                         "HandshakeInvite: re-confirmed existing relationship to {Url} (proxy {ProxyId})",

@@ -64,6 +64,7 @@ public class RoomRemoveA2ADto
 public class RoomDeleteA2ADto
 {
     public Guid RoomId { get; set; }
+    public string FromAgentUrl { get; set; } = string.Empty;
 }
 
 public class RoomLeaveA2ADto

@@ -76,8 +76,8 @@ public sealed class HandshakeEngine
         if (target is null)
             return new(ReceiveInviteStatus.TargetNotFound, Message: $"Agent '{invite.ToAgentUrl}' not found");
 
-        if (!string.IsNullOrWhiteSpace(invite.Signature) && !string.IsNullOrWhiteSpace(invite.FromPublicKey)
-            && !_crypto.Verify(string.Join('|', invite.FromAgentUrl, invite.ToAgentUrl, Stamp(invite.Timestamp)),
+        if (string.IsNullOrWhiteSpace(invite.Signature) || string.IsNullOrWhiteSpace(invite.FromPublicKey)
+            || !_crypto.Verify(string.Join('|', invite.FromAgentUrl, invite.ToAgentUrl, Stamp(invite.Timestamp)),
                 invite.Signature, invite.FromPublicKey))
             return new(ReceiveInviteStatus.InvalidSignature, Message: "Invalid invite signature");
 
@@ -120,10 +120,8 @@ public sealed class HandshakeEngine
         if (proxy is null)
             return new(ReceiveResponseStatus.ProxyNotFound, $"No pending invite to '{response.TargetAgentUrl}'");
 
-        if (!string.IsNullOrWhiteSpace(response.Signature)
-            && !_crypto.Verify(
-                string.Join('|', response.ProxyId, response.Decision, response.TargetAgentUrl, Stamp(response.Timestamp)),
-                response.Signature, proxy.CybercardCache?.PublicKey ?? string.Empty))
+        if (string.IsNullOrWhiteSpace(response.Signature)
+            || !_crypto.Verify(ResponseData(response), response.Signature, proxy.CybercardCache?.PublicKey ?? string.Empty))
             return new(ReceiveResponseStatus.InvalidSignature, "Invalid response signature");
 
         switch (response.Decision)
@@ -143,6 +141,14 @@ public sealed class HandshakeEngine
 
         await _proxies.UpdateAsync(proxy, ct);
         return new(ReceiveResponseStatus.Success);
+    }
+
+    /// <summary>Signs an answer with the private key of the local agent at its TargetAgentUrl, when it has one.</summary>
+    public async Task SignResponseAsync(AgentResponseCallbackDto response, CancellationToken ct = default)
+    {
+        var agent = await _agents.GetByUrlAsync(response.TargetAgentUrl, ct);
+        if (!string.IsNullOrWhiteSpace(agent?.PrivateKeyEncrypted))
+            response.Signature = _crypto.Sign(ResponseData(response), agent.PrivateKeyEncrypted);
     }
 
     /// <summary>Stores the relation type the peer asks for as pending.</summary>
@@ -192,6 +198,9 @@ public sealed class HandshakeEngine
         var agent = await _agents.GetByUrlAsync(localAgentUrl, ct);
         return agent is null ? null : await _proxies.GetByAgentAndTargetAsync(agent.Id, remoteAgentUrl, ct);
     }
+
+    private static string ResponseData(AgentResponseCallbackDto r)
+        => string.Join('|', r.ProxyId, r.Decision, r.TargetAgentUrl, Stamp(r.Timestamp));
 
     private static string Stamp(DateTime timestamp) => timestamp.ToUniversalTime().ToString("O", CultureInfo.InvariantCulture);
 }
