@@ -7,13 +7,13 @@ using Microsoft.Extensions.Logging;
 namespace PelmeTro.Communication.Core;
 
 /// <summary>
-/// P12-3: фоновая доставка отложенных (RequiresDelivery) сообщений.
+/// Фоновая доставка отложенных (RequiresDelivery) сообщений.
 ///
 /// Повторные попытки планируются через NextRetryAt; ожидающие сообщения выбираются из
 /// <see cref="IMessageRepository"/>
 /// (<c>GetPendingForDeliveryAsync</c>/<c>GetPendingByTargetUrlAsync</c>), без долгоживущих Task.Delay.
 /// После исчерпания попыток (<see cref="DeliveryRetryPolicy"/>) сообщение переходит в
-/// <see cref="DeliveryStatus.Failed"/> (P12-4).
+/// <see cref="DeliveryStatus.Failed"/>.
 /// </summary>
 public class DeliveryWorker
 {
@@ -49,7 +49,7 @@ public class DeliveryWorker
     }
 
     /// <summary>
-    /// P7-4: точечная обработка отложенных сообщений конкретного получателя (по TargetUrl).
+    /// Точечная обработка отложенных сообщений конкретного получателя (по TargetUrl).
     /// </summary>
     public async Task<IReadOnlyList<MailboxMessage>> ProcessForTargetAsync(
         string targetUrl,

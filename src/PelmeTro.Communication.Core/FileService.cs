@@ -4,7 +4,7 @@ using PelmeTro.Domain.Entities;
 
 namespace PelmeTro.Communication.Core;
 
-/// <summary>FIX-P0-13: сервис файлов — metadata в БД + binary в FileStorageOptions.RootPath/files.</summary>
+/// <summary>Сервис файлов — metadata в БД + binary в FileStorageOptions.RootPath/files.</summary>
 public class FileService : IFileService, IFileStore
 {
     private readonly IFileRepository _repository;

@@ -1,7 +1,7 @@
 namespace PelmeTro.Communication.Core;
 
 /// <summary>
-/// P12-10: настройки хранилища вложений — корневой каталог файлов и изображений.
+/// Настройки хранилища вложений — корневой каталог файлов и изображений.
 /// </summary>
 public class FileStorageOptions
 {

@@ -2,7 +2,7 @@ using PelmeTro.Shared.Enums;
 
 namespace PelmeTro.Communication.Core;
 
-/// <summary>FIX-P0-13: определяет категорию файла по расширению.</summary>
+/// <summary>Определяет категорию файла по расширению.</summary>
 public static class FileTypeCategorizer
 {
     public static FileType Categorize(string fileName)

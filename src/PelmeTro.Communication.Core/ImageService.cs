@@ -4,7 +4,7 @@ using PelmeTro.Domain.Entities;
 
 namespace PelmeTro.Communication.Core;
 
-/// <summary>FIX-P0-13: сервис изображений — metadata в БД + binary в FileStorageOptions.RootPath/images.</summary>
+/// <summary>Сервис изображений — metadata в БД + binary в FileStorageOptions.RootPath/images.</summary>
 public class ImageService : IImageService
 {
     private readonly IFileRepository _repository;

@@ -3,7 +3,7 @@ using System.Collections.Concurrent;
 namespace PelmeTro.Communication.Core;
 
 /// <summary>
-/// [FIX-P1-1] Запись о присутствии: дата последней активности агента в комнате и его тип.
+/// Запись о присутствии: дата последней активности агента в комнате и его тип.
 /// null в LastActiveAt — агент ещё не отмечался активным в этой комнате.
 /// </summary>
 public sealed class RoomPresenceEntry
@@ -13,7 +13,7 @@ public sealed class RoomPresenceEntry
 }
 
 /// <summary>
-/// [FIX-P1-1] In-memory хранилище присутствия участников комнат: RoomId → (AgentUrl → запись).
+/// In-memory хранилище присутствия участников комнат: RoomId → (AgentUrl → запись).
 /// Чистка — Remove (участник) и RemoveRoom (комната целиком); данные живут до перезапуска процесса.
 /// </summary>
 public sealed class InMemoryRoomPresenceStore : IRoomPresenceStore

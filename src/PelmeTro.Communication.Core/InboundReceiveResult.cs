@@ -2,7 +2,7 @@ using PelmeTro.Shared.Enums;
 
 namespace PelmeTro.Communication.Core;
 
-/// <summary>P12-3: результат приёмного входа.</summary>
+/// <summary>Результат приёмного входа.</summary>
 /// <param name="Status">Итог приёмного входа.</param>
 /// <param name="MessageId">Id принятого сообщения; иначе null.</param>
 /// <param name="Detail">Человекочитаемая причина; иначе null.</param>
