@@ -445,9 +445,9 @@ public class Communicator : ICommunicator
 
             var displayName = proxy.CybercardCache?.PrincipalName;
 
-            var avatar = proxy.CybercardCache;
-            var avatarThumb = avatar?.GetProperty<string>("avatarThumb");
-            if (string.IsNullOrWhiteSpace(avatarThumb)) avatarThumb = avatar?.GetProperty<string>("avatarFull");
+            var cybercard = proxy.CybercardCache;
+            var avatarThumb = cybercard?.GetProperty<string>("avatarThumb");
+            if (string.IsNullOrWhiteSpace(avatarThumb)) avatarThumb = cybercard?.GetProperty<string>("avatarFull");
 
             dialogues.Add(new DialogueDto
             {

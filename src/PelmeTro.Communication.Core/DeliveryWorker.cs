@@ -7,7 +7,7 @@ using Microsoft.Extensions.Logging;
 namespace PelmeTro.Communication.Core;
 
 /// <summary>
-/// Фоновая доставка отложенных (RequiresDelivery) сообщений.
+/// Фоновая доставка отложенных (Pending) сообщений.
 ///
 /// Повторные попытки планируются через NextRetryAt; ожидающие сообщения выбираются из
 /// <see cref="IMessageRepository"/>

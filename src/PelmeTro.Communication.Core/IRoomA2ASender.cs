@@ -4,7 +4,7 @@ namespace PelmeTro.Communication.Core;
 
 /// <summary>
 /// Cross-endpoint sender for room-protocol messages. Targets an absolute URL
-/// (resolved from a room participant's <c>ClientEndpoint</c>) rather than going
+/// (resolved from a room participant's <c>AgentUrl</c>) rather than going
 /// through the messaging proxy — the room protocol has no proxy relay yet.
 /// </summary>
 public interface IRoomA2ASender

@@ -46,7 +46,7 @@ public interface IRoomService
     /// </summary>
     Task<IReadOnlyList<UnifiedMessageDto>> GetUnifiedFeedAsync(Guid agentId, CancellationToken ct = default);
 
-    // ── A2A handlers (called by AgentCommunicationsController room endpoints) ──
+    // ── A2A handlers (called by AgentInvokeDispatcher for the room request types) ──
 
     Task HandleInviteAsync(RoomInviteA2ADto dto, CancellationToken ct = default);
     Task HandleInviteResponseAsync(RoomInviteResponseA2ADto dto, CancellationToken ct = default);

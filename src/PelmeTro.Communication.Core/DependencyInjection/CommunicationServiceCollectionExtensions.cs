@@ -25,7 +25,7 @@ public static class CommunicationServiceCollectionExtensions
         services.AddScoped<IFileService, FileService>();
         services.AddScoped<IImageService, ImageService>();
         // Expose the same file service instance as the storage port too.
-        services.AddScoped<PelmeTro.Domain.Abstractions.IFileStore>(sp => sp.GetRequiredService<IFileService>());
+        services.AddScoped<IFileStore>(sp => sp.GetRequiredService<IFileService>());
         return services;
     }
 
